@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using Version = PrinoMex.DataTypes.Version;
 
 namespace PrinoMex
 {

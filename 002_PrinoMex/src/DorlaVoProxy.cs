@@ -169,7 +169,7 @@ namespace PrinoMex
         public static extern int GrSegmentNFingers([In]ref GrImage image, [In] int nFingers, out IntPtr images);
 
         [DllImport("DorlaVo.dll")]
-        public static extern int GrDeserializeTemplate([In]ref GrTemplate tpt, out Minutia[] minutiae, out int size);
+        public static extern int GrDeserializeTemplate([In]ref GrTemplate tpt, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)] out Minutia[] minutiae, out int size);
 
         [DllImport("DorlaVo.dll")]
         public static extern int GrSerializeTemplate([In] ref Minutia[] minutiae, [In] int size, [In] TemplateFormat format, [In] TemplateEncoding encoding, out IntPtr tpt);

@@ -49,19 +49,19 @@ namespace PrinoMex.DataTypes
         /// <summary>
         /// Flag that indicates whether or not to do minutiae prunning
         /// </summary>
-        [FieldOffset(0)]
+        [FieldOffset(0), MarshalAs(UnmanagedType.I1)]
         public bool Singularities;
 
         /// <summary>
         /// Flag that indicates whether or not to do process the images
         /// </summary>
-        [FieldOffset(3)]
+        [FieldOffset(3), MarshalAs(UnmanagedType.I1)]
         public bool ProcessedImages;
 
         /// <summary>
         /// Flag that indicates whether or not to use the FFT image
         /// </summary>
-        [FieldOffset(2)]
+        [FieldOffset(2), MarshalAs(UnmanagedType.I1)]
         public bool FFT;
     }
 
@@ -77,7 +77,11 @@ namespace PrinoMex.DataTypes
         /// <summary>
         /// ASCII Encoding, applied only to Raw templates
         /// </summary>
-        ASCII = 1
+        ASCII = 1,
+        /// <summary>
+        /// Plain binary template, no text encoding
+        /// </summary>
+        Normal = 2
     }
 
     /// <summary>
