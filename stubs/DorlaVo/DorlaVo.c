@@ -904,6 +904,45 @@ static int next_finger(int newest_of_all, GrImage **image)
     return *image != NULL;
 }
 
+/* Set on the threads that run the reader's callbacks. */
+static __thread int in_callback;
+
+/* What the reader's thread reports: a status event, or a finger with its image. */
+typedef struct {
+    const char *sensor;
+    GrStatusCallback on_status;
+    int event;
+    GrImage *image;
+    GrFingerCallback on_finger;
+    GrImageCallback on_image, on_frame;
+} Report;
+
+static void deliver(const char *sensor, GrImage *image, GrFingerCallback on_finger, GrImageCallback on_image, GrImageCallback on_frame);
+
+static void *run_report(void *argument)
+{
+    Report *report = argument;
+    in_callback = 1;
+    if (report->image)
+        deliver(report->sensor, report->image, report->on_finger, report->on_image, report->on_frame);
+    else
+        report->on_status(report->sensor, report->event);
+    return NULL;
+}
+
+/*
+ * Runs a report's callbacks on a thread of their own that ends with them, and waits for it: the
+ * reader's thread never enters the caller's runtime, which would otherwise wait for it at exit.
+ */
+static void report(Report *report)
+{
+    pthread_t thread;
+    if (!pthread_create(&thread, NULL, run_report, report))
+        pthread_join(thread, NULL);
+    else if (report->image)
+        free_image(report->image);
+}
+
 /* One finger on the reader: down, a frame, the image, up. Called without the lock. */
 static void deliver(const char *sensor, GrImage *image, GrFingerCallback on_finger, GrImageCallback on_image, GrImageCallback on_frame)
 {
@@ -923,7 +962,7 @@ static void deliver(const char *sensor, GrImage *image, GrFingerCallback on_fing
         on_finger(sensor, GR_FINGER_UP);
 }
 
-/* The reader's thread: reports plugging and unplugging, and delivers each new finger. */
+/* The reader's thread: reports plugging and unplugging, and each new finger. */
 static void *watch(void *generation)
 {
     char *sensor = NULL;
@@ -949,10 +988,14 @@ static void *watch(void *generation)
         if (!changed && reader.capturing)
             next_finger(0, &image);
         pthread_mutex_unlock(&lock);
-        if (changed && on_status && sensor)
-            on_status(sensor, present ? GR_PLUG : GR_UNPLUG);
-        if (image)
-            deliver(sensor, image, on_finger, on_image, on_frame);
+        if (changed && on_status && sensor) {
+            Report status = { sensor, on_status, present ? GR_PLUG : GR_UNPLUG, NULL, NULL, NULL, NULL };
+            report(&status);
+        }
+        if (image) {
+            Report finger = { sensor, NULL, 0, image, on_finger, on_image, on_frame };
+            report(&finger);
+        }
     }
     free(sensor);
     return NULL;
@@ -967,8 +1010,8 @@ static void stop_reader(void)
     reader.running = reader.plugged = reader.capturing = 0;
     pthread_mutex_unlock(&lock);
     if (running) {
-        /* A callback may finalize from the reader's own thread, which then ends by itself. */
-        if (pthread_equal(thread, pthread_self()))
+        /* A callback may finalize while the reader's thread waits for it; that thread then ends by itself. */
+        if (in_callback)
             pthread_detach(thread);
         else
             pthread_join(thread, NULL);
