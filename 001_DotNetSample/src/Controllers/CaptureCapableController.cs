@@ -5,14 +5,10 @@ namespace DotNetSample.Controllers
     /// <summary>
     /// Disposing should end capture, as VerifyControllerImpl.Dispose calls Stop.
     /// </summary>
-    public interface CaptureCapableController : IDisposable
+    public interface CaptureCapableController : CanCapture, IDisposable
     {
         void Start();
 
         void Stop();
-
-        bool SaveImage(String fileName);
-
-        bool SaveTemplate(String fileName);
     }
 }

@@ -43,6 +43,11 @@ namespace DotNetSample.Controllers.Impl
 				return;
 			}
 
+			if (!performWelcome())
+			{
+				return;
+			}
+
 			if (!performLicenseCheck())
 			{
 				return;

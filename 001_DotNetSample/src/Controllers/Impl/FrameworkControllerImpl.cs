@@ -124,7 +124,7 @@ namespace DotNetSample.Controllers.Impl
 		public void Save(FingerprintImage image, string fileName)
 		{
 			// The image is always converted to WSQ before saving, whatever the file name says.
-			image = sdk.ConvertImage(image, ImageFormat.Wsq);
+			image = sdk.ConvertImage(image, ImageFormat.WSQ);
 			sdk.SaveToFile(image, fileName);
 		}
 
@@ -174,10 +174,10 @@ namespace DotNetSample.Controllers.Impl
 		{
 			switch (se.EventType)
 			{
-				case StatusEventType.DeviceCommunicationBreak: // sensor removed
+				case StatusEventType.SensorUnplug: // sensor removed
 					OnDeviceCommunicationBreak(source, se);
 					break;
-				case StatusEventType.DeviceCommunicationResume: // sensor inserted
+				case StatusEventType.SensorPlug: // sensor inserted
 					OnDeviceCommunicationResume(source, se);
 					break;
 			}
@@ -230,11 +230,11 @@ namespace DotNetSample.Controllers.Impl
 		{
 			switch (fe.EventType)
 			{
-                case FingerEventType.Down:
+                case FingerEventType.FingerDown:
 					Log("Finger down on device " + source + ".");
 					break;
 
-                case FingerEventType.Up:
+                case FingerEventType.FingerUp:
 					Log("Finger up on device " + source + ".");
 					break;
 			}
@@ -268,7 +268,7 @@ namespace DotNetSample.Controllers.Impl
 
 			try
 			{
-				FingerprintTemplate template = sdk.Extract(fe.ImageCaptured, TemplateFormat.Iso, TemplateEncoding.Normal);
+				FingerprintTemplate template = sdk.Extract(fe.ImageCaptured, TemplateFormat.ISO, TemplateEncoding.Normal);
 				FingerprintImage image = sdk.BiometricDisplay(fe.ImageCaptured, template);
 				int nfiq = sdk.nfiq(fe.ImageCaptured);
 				int contrast = sdk.contrast(fe.ImageCaptured);
@@ -281,7 +281,7 @@ namespace DotNetSample.Controllers.Impl
 					{
 						ConsolidationResult consolResult = sdk.Consolidate(
 							fe.ImageCaptured,
-							TemplateFormat.Iso,
+							TemplateFormat.ISO,
 							TemplateEncoding.Normal);
                         
 						if (consolResult.Template != null)

@@ -15,7 +15,7 @@ namespace DotNetSample.Controllers.Impl
         /// The licence lives in a "Griaule" folder under the machine-wide application data folder,
         /// so every user on this machine reads the same file.
         /// </summary>
-        private String LICENSE_FILE_NAME = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Griaule"), "DorlaVoLicenseAgreement.txt");
+        internal static readonly String LICENSE_FILE_NAME = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Griaule"), "DorlaVoLicenseAgreement.txt");
 
         public LicenseControllerImpl() { }
 

@@ -83,10 +83,10 @@ namespace DotNetSample.Controllers.Impl
             if (profile == null)
                 return -1;
 
-            // The stored bytes are read as ANSI 378-2004 with normal encoding. Profiles must have
-            // been stored in that format.
+            // The stored bytes are read as ISO with normal encoding, the format and encoding
+            // FrameworkControllerImpl extracts every stored template in.
             FingerprintTemplate referenceTemplate = new FingerprintTemplate(
-                profile.GetTemplate(), 0, TemplateFormat.FPI_ANSI_378_2004, TemplateEncoding.FPI_NORMAL);
+                profile.GetTemplate(), 0, TemplateFormat.ISO, TemplateEncoding.Normal);
 
             // The timing covers only the match, not loading the profile.
             Stopwatch sw = new Stopwatch();
