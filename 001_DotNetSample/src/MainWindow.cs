@@ -66,8 +66,8 @@ namespace DotNetSample
 
             // The art is blank, so each button carries its words beside its bitmap.
             Panel sidebar = new Panel { Dock = DockStyle.Left, Width = 180, BackgroundImage = Resources.main_sidebar, BackColor = Color.FromArgb(44, 62, 80) };
-            AddSidebarButton(sidebar, 0, "Enroll", Resources.main_sidebar_button_enroll, ChooseEnroll);
-            AddSidebarButton(sidebar, 1, "Verify", Resources.main_sidebar_button_verify, ChooseVerify);
+            AddSidebarButton(sidebar, 0, "Enroll", Resources.main_sidebar_button_enroll, () => Choose(enrollCtrl, verifyCtrl));
+            AddSidebarButton(sidebar, 1, "Verify", Resources.main_sidebar_button_verify, () => Choose(verifyCtrl, enrollCtrl));
             AddSidebarButton(sidebar, 2, "Save fingerprint", Resources.main_sidebar_button_save_fingerprint, () => Save(true));
             AddSidebarButton(sidebar, 3, "Save template", Resources.main_sidebar_button_save_template, () => Save(false));
             AddSidebarButton(sidebar, 4, "Clear database", Resources.main_sidebar_button_clear_database, ClearDatabase);
@@ -105,24 +105,16 @@ namespace DotNetSample
 
         #region Modes
 
-        private void ChooseEnroll()
+        /// <summary>
+        /// Switches to the chosen mode: the other controller stops, the chosen one captures.
+        /// </summary>
+        private void Choose(CaptureCapableController chosen, CaptureCapableController other)
         {
-            if (current != enrollCtrl)
+            if (current != chosen)
             {
-                verifyCtrl.Stop();
-                enrollCtrl.Start();
-                current = enrollCtrl;
-                ShowMode();
-            }
-        }
-
-        private void ChooseVerify()
-        {
-            if (current != verifyCtrl)
-            {
-                enrollCtrl.Stop();
-                verifyCtrl.Start();
-                current = verifyCtrl;
+                other.Stop();
+                chosen.Start();
+                current = chosen;
                 ShowMode();
             }
         }

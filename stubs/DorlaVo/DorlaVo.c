@@ -819,6 +819,16 @@ static int is_reader(const char *sensor)
     return sensor && reader.running && reader.plugged && !strcmp(sensor, reader.folder);
 }
 
+/* enter(), for a call on the plugged reader. */
+static int enter_reader(const char *sensor)
+{
+    if (enter() < 0)
+        return GR_ERROR_NOT_INITIALIZED;
+    if (!is_reader(sensor))
+        return leave(GR_ERROR_INVALID_ID_SENSOR);
+    return GR_OK;
+}
+
 static void forget_seen(void)
 {
     for (int i = 0; i < reader.seen_count; i++)
@@ -1060,10 +1070,9 @@ EXPORT int GrCapFinalize(void)
 
 EXPORT int GrCapStartCapture(const char *sensor, GrFingerCallback on_finger, GrImageCallback on_image, GrImageCallback on_frame)
 {
-    if (enter() < 0)
-        return GR_ERROR_NOT_INITIALIZED;
-    if (!is_reader(sensor))
-        return leave(GR_ERROR_INVALID_ID_SENSOR);
+    int code;
+    if ((code = enter_reader(sensor)) < 0)
+        return code;
     reader.on_finger = on_finger;
     reader.on_image = on_image;
     reader.on_frame = on_frame;
@@ -1086,10 +1095,9 @@ EXPORT int GrCapStartCapture(const char *sensor, GrFingerCallback on_finger, GrI
 
 EXPORT int GrCapStopCapture(const char *sensor)
 {
-    if (enter() < 0)
-        return GR_ERROR_NOT_INITIALIZED;
-    if (!is_reader(sensor))
-        return leave(GR_ERROR_INVALID_ID_SENSOR);
+    int code;
+    if ((code = enter_reader(sensor)) < 0)
+        return code;
     if (!reader.capturing)
         return leave(GR_ERROR_SENSOR_NOT_CAPTURING);
     reader.capturing = 0;
@@ -1099,10 +1107,9 @@ EXPORT int GrCapStopCapture(const char *sensor)
 EXPORT int GrCapCapture(const char *sensor)
 {
     GrImage *image = NULL;
-    if (enter() < 0)
-        return GR_ERROR_NOT_INITIALIZED;
-    if (!is_reader(sensor))
-        return leave(GR_ERROR_INVALID_ID_SENSOR);
+    int code;
+    if ((code = enter_reader(sensor)) < 0)
+        return code;
     if (!reader.capturing)
         return leave(GR_ERROR_SENSOR_NOT_CAPTURING);
     if (!next_finger(1, &image))
@@ -1126,10 +1133,9 @@ EXPORT int GrCapSetAutomaticCaptureType(int type)
 
 EXPORT int GrCapGetAutomaticCaptureType(const char *sensor, int *type)
 {
-    if (enter() < 0)
-        return GR_ERROR_NOT_INITIALIZED;
-    if (!is_reader(sensor))
-        return leave(GR_ERROR_INVALID_ID_SENSOR);
+    int code;
+    if ((code = enter_reader(sensor)) < 0)
+        return code;
     *type = reader.capture_type;
     return leave(GR_OK);
 }
@@ -1137,10 +1143,9 @@ EXPORT int GrCapGetAutomaticCaptureType(const char *sensor, int *type)
 EXPORT int GrCapSetReaderInfo(const char *sensor, const char *info)
 {
     char *copy;
-    if (enter() < 0)
-        return GR_ERROR_NOT_INITIALIZED;
-    if (!is_reader(sensor))
-        return leave(GR_ERROR_INVALID_ID_SENSOR);
+    int code;
+    if ((code = enter_reader(sensor)) < 0)
+        return code;
     if (!info)
         return leave(GR_ERROR_NULL_ARGUMENT);
     if (!(copy = strdup(info)))
