@@ -11,7 +11,10 @@
  *   lists and scores how many points agree.
  * - "WSQ" is a lossless container of this stand-in's own (a header and the pixels), not the FBI
  *   codec.
- * - No licence is checked, and GrInstallLicense always refuses: there is no licence server.
+ * - No licence is accepted: GrInitialize answers GR_ERROR_NO_VALID_LICENSE and leaves the library
+ *   uninitialised, and GrInstallLicense always refuses: there is no licence server. Only a test's
+ *   own call to StandInAcceptLicense, which nothing in PrinoMex or DotNetSample makes, lets
+ *   GrInitialize succeed; no setting, environment variable, file or date does.
  * Built by DorlaVo.targets into libDorlaVo.so, which Mono loads for [DllImport("DorlaVo.dll")].
  */
 #include <dirent.h>
@@ -32,6 +35,7 @@
 #define GR_MATCH 1
 #define GR_ERROR_CAPTURE_INITIALIZE_FAIL -2
 #define GR_ERROR_NOT_INITIALIZED -3
+#define GR_ERROR_NO_VALID_LICENSE -5
 #define GR_ERROR_NULL_ARGUMENT -6
 #define GR_ERROR_ALLOC -8
 #define GR_ERROR_PARAMETERS -9
@@ -109,7 +113,7 @@ typedef struct {
 typedef struct { char *name; struct stat st; } SeenFile;
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static int initialized;
+static int initialized, license_accepted;
 static GrVerifyParameters verify_parameters;
 static GrDisplayColors display_colors;
 static GrExtractionParameters extraction_parameters;
@@ -761,9 +765,23 @@ static void reset_engine(void)
     consolidated.count = consolidated_images = 0;
 }
 
+/* Not the toolkit's: the tests' own switch for the licence; non-zero accepts, zero refuses again. */
+EXPORT int StandInAcceptLicense(int accept)
+{
+    pthread_mutex_lock(&lock);
+    license_accepted = accept != 0;
+    pthread_mutex_unlock(&lock);
+    return GR_OK;
+}
+
+/* Refuses unless a test has accepted the licence, since no licence can be judged here. */
 EXPORT int GrInitialize(void)
 {
     pthread_mutex_lock(&lock);
+    if (!license_accepted) {
+        pthread_mutex_unlock(&lock);
+        return GR_ERROR_NO_VALID_LICENSE;
+    }
     if (!initialized)
         reset_engine();
     initialized = 1;

@@ -121,7 +121,7 @@ namespace DotNetSample.Tests
         }
 
         [Fact]
-        public void LicenseMustExistAndNameThisMachineWhenItHasAHardwareKey()
+        public void LicenseMustExistNameThisMachineAndBeAcceptedByTheToolkit()
         {
             string file = LicenseControllerImpl.LICENSE_FILE_NAME;
             LicenseController license = Sample.Factory.CreateLicenseController();
@@ -138,6 +138,15 @@ namespace DotNetSample.Tests
                 File.WriteAllText(file, "licensee: tests\n");
                 Assert.True(license.Exists());
                 Assert.True(license.MachineCheck());
+                WithToolkit.StandInAcceptLicense(0);
+                try
+                {
+                    Assert.False(license.IsValid());
+                }
+                finally
+                {
+                    WithToolkit.StandInAcceptLicense(1);
+                }
 
                 File.WriteAllText(file, "licensee: tests\nhardware key: 000000000000\n");
                 Assert.False(license.MachineCheck());

@@ -29,7 +29,9 @@ namespace DotNetSample.Tests
             Assert.True(Factory.CreateDatabaseController().Setup());
             Profiles = Factory.CreateDatabaseController().GetProfileDAO();
 
-            // The first framework controller starts the toolkit; the reader then plugs and captures.
+            // The first framework controller starts the toolkit, once the stand-in accepts the
+            // licence; the reader then plugs and captures.
+            WithToolkit.StandInAcceptLicense(1);
             ManualResetEventSlim capturing = new ManualResetEventSlim();
             OnLog started = message => { if (message.StartsWith("Starting capture")) capturing.Set(); };
             Log.OnLog += started;

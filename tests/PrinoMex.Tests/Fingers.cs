@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using PrinoMex;
 using PrinoMex.DataTypes;
@@ -79,8 +80,16 @@ namespace PrinoMex.Tests
 
         protected WithToolkit()
         {
+            StandInAcceptLicense(1);
             sdk.Initialize();
         }
+
+        /// <summary>
+        /// The stand-in's switch for its licence, which only tests call: non-zero accepts, zero
+        /// refuses again.
+        /// </summary>
+        [DllImport("DorlaVo.dll")]
+        internal static extern int StandInAcceptLicense(int accept);
 
         public virtual void Dispose()
         {

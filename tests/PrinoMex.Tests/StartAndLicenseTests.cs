@@ -10,6 +10,7 @@ namespace PrinoMex.Tests
         [Fact]
         public void InitializeFinalizeAndInitializeAgain()
         {
+            WithToolkit.StandInAcceptLicense(1);
             sdk.Initialize();
             Assert.True(sdk.Version().Major > 0);
             sdk.Finalizer();
