@@ -53,8 +53,7 @@ namespace DotNetSample.Controllers.Impl
 				return;
 			}
 
-			// Any exception escaping the main window is swallowed and the application ends
-			// silently.
+			// Any exception escaping the main window is shown before the application ends.
 			try
 			{
 				LogControllerImpl logCtrl = new LogControllerImpl();
@@ -68,8 +67,9 @@ namespace DotNetSample.Controllers.Impl
 					)
 				);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				MessageBox.Show(e.Message, "Error");
 			}
 		}
 		

@@ -364,11 +364,12 @@ namespace DotNetSample.Controllers.Impl
 			sdk.OnImage += new ImageEventHandler(OnImageHandler);
 
 			sdk.Initialize();
-			sdk.CapInitialize();
 
-			// From here on, devices reported as resumed start capturing as they appear.
-			// StartCapture does nothing until StopCapture has been called.
+			// From here on, devices reported as resumed start capturing as they appear, those
+			// already attached that CapInitialize reports included. StartCapture does nothing
+			// until StopCapture has been called.
 			capturing = true;
+			sdk.CapInitialize();
 		}
 	}
 }
