@@ -616,12 +616,13 @@ namespace PrinoMex
             int result;
 
             // Both templates are copied to separate HGlobal blocks. The finally block releases
-            // both, whether or not the call succeeds.
+            // both, whether or not the second copy or the call succeeds.
             GrTemplate queryTpt = ConvertAndPin(query);
-            GrTemplate referenceTpt = ConvertAndPin(reference);
+            GrTemplate referenceTpt = new GrTemplate();
             
             try
             {
+                referenceTpt = ConvertAndPin(reference);
                 // CheckError passes the native status back. Only the value 1 is treated as a
                 // match, and any other non-error value is a mismatch. The score is returned in
                 // both cases.
@@ -694,13 +695,14 @@ namespace PrinoMex
         {
             IntPtr outputImage;
 
-            // Both inputs are copied to unmanaged memory. If the second copy throws, the first is
-            // not yet inside the try.
+            // Both inputs are copied to unmanaged memory. The second copy is made inside the try,
+            // so the first is released even if it throws.
             GrImage inputImage = ConvertAndPin(image);
-            GrTemplate tpt = ConvertAndPin(template);
+            GrTemplate tpt = new GrTemplate();
 
             try
             {
+                tpt = ConvertAndPin(template);
                 DorlaVoException.CheckError(
                     DorlaVoProxy.GrBiometricDisplay(
                         ref inputImage,

@@ -83,7 +83,7 @@ typedef struct { int16_t x, y, angles[3]; int32_t type, edited; } GrMinutia;
 typedef struct { uint32_t major, minor, build, revision; } GrVersionInfo;
 typedef struct { int32_t threshold, rotation_tolerance; } GrVerifyParameters;
 typedef struct { int32_t minutiae, matched_minutiae, segment, matched_segment, direction, matched_direction; } GrDisplayColors;
-typedef struct { uint8_t singularities, unused, fft, processed_images; } GrExtractionParameters;
+typedef struct { uint8_t singularities, processed_images, fft; } GrExtractionParameters;
 #pragma pack(pop)
 
 typedef void (*GrStatusCallback)(const char *sensor, int event);
@@ -760,7 +760,7 @@ static void reset_engine(void)
     verify_parameters.threshold = GR_DEFAULT_VERI_THRESHOLD;
     verify_parameters.rotation_tolerance = 30;
     display_colors = (GrDisplayColors){ 0xFF0000, 0x00FF00, 0x0000FF, 0x00FFFF, 0xFFFF00, 0xFF00FF };
-    extraction_parameters = (GrExtractionParameters){ 0, 0, 0, 1 };
+    extraction_parameters = (GrExtractionParameters){ 0, 1, 0 };
     drop_processed();
     consolidated.count = consolidated_images = 0;
 }

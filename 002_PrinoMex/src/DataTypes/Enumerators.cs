@@ -55,7 +55,7 @@ namespace PrinoMex.DataTypes
         /// <summary>
         /// Flag that indicates whether or not to do process the images
         /// </summary>
-        [FieldOffset(3), MarshalAs(UnmanagedType.I1)]
+        [FieldOffset(1), MarshalAs(UnmanagedType.I1)]
         public bool ProcessedImages;
 
         /// <summary>
