@@ -363,7 +363,7 @@ namespace PrinoMex
             TemplateFormat format,
             TemplateEncoding encoding)
         {
-            FingerprintTemplate gGrTemplate;
+            FingerprintTemplate extracted;
             // Starts as zero. If GrExtract fails, CheckError throws before the template pointer is
             // read.
             IntPtr template = IntPtr.Zero;
@@ -381,7 +381,7 @@ namespace PrinoMex
 
                 // Conversion sits inside the try, so the input image buffer is freed even if the
                 // template copy or GrFreeTemplate throws.
-                gGrTemplate = ConvertAndFreeTemplate(template);
+                extracted = ConvertAndFreeTemplate(template);
  	        }
             finally
             {
@@ -390,7 +390,7 @@ namespace PrinoMex
                Marshal.FreeHGlobal(img.Buffer);
             }
 
-            return gGrTemplate;
+            return extracted;
         }
 
         /// <summary>
@@ -419,20 +419,20 @@ namespace PrinoMex
 
             // The input template is copied to unmanaged memory for the call and released in the
             // finally block. The output handle is a separate native template.
-            GrTemplate templateGCH = ConvertAndPin(template);
+            GrTemplate tpt = ConvertAndPin(template);
             try
             {
 
                 DorlaVoException.CheckError(
                     DorlaVoProxy.GrConvertTemplate(
-                        ref templateGCH,
+                        ref tpt,
                         format,
                         encoding,
                         out handle));
             }
             finally
             {
-                Marshal.FreeHGlobal(templateGCH.Buffer);
+                Marshal.FreeHGlobal(tpt.Buffer);
             }
 
             // Runs after the input buffer is freed. This is only reached when the call succeeded,
@@ -662,8 +662,8 @@ namespace PrinoMex
             [In] TemplateFormat format,
             [In] TemplateEncoding encoding)
         {
-            int pgiCount, status;
-            IntPtr gptHandle;
+            int quality, status;
+            IntPtr template;
             // The image copy is released in the finally block. The consolidated template is then
             // converted from its own native handle after the input buffer is gone.
             GrImage img = ConvertAndPin(image);
@@ -671,14 +671,14 @@ namespace PrinoMex
                 // The non-error native status is cast directly to ConsolidationStatus, so its
                 // numeric values must follow the library's return codes.
                 status = DorlaVoException.CheckError(
-                    DorlaVoProxy.GrConsolidate(ref img, format, encoding, out gptHandle, out pgiCount));
+                    DorlaVoProxy.GrConsolidate(ref img, format, encoding, out template, out quality));
             }
             finally{
                 Marshal.FreeHGlobal(img.Buffer);
             }
             
             // A template is built on every successful call, along with the count and the status.
-            return new ConsolidationResult(ConvertAndFreeTemplate(gptHandle), pgiCount, (ConsolidationStatus)status);
+            return new ConsolidationResult(ConvertAndFreeTemplate(template), quality, (ConsolidationStatus)status);
         }
         #endregion
 
@@ -891,15 +891,15 @@ namespace PrinoMex
 
             // The template copy is freed after the call. The minutiae array is marshalled back by
             // the interop layer and does not depend on that buffer.
-            GrTemplate templateGCH = ConvertAndPin(template);
+            GrTemplate tpt = ConvertAndPin(template);
             try
             {
-                DorlaVoException.CheckError(DorlaVoProxy.GrDeserializeTemplate(ref templateGCH,
+                DorlaVoException.CheckError(DorlaVoProxy.GrDeserializeTemplate(ref tpt,
                     out minutiae, out size));
             }
             finally
             {
-                Marshal.FreeHGlobal(templateGCH.Buffer);
+                Marshal.FreeHGlobal(tpt.Buffer);
             }
 
             return minutiae;

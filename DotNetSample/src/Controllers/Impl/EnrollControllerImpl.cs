@@ -23,7 +23,7 @@ namespace DotNetSample.Controllers.Impl
         private readonly FrameworkController fwCtrl;
 
         private readonly LogController logCtrl;
-        private OnImage h;
+        private OnImage observers;
         private FingerprintTemplate consolidatedTemplate;
 
         #endregion
@@ -123,15 +123,15 @@ namespace DotNetSample.Controllers.Impl
             if (CurrentCapture >= this.RequiredCaptureCount) {
                 this.fwCtrl.EnableDiscardingCaptures();
             }
-            if (h != null) {
-                h(image, template, imageTemplate, nfiq, contrast);
+            if (observers != null) {
+                observers(image, template, imageTemplate, nfiq, contrast);
             }
         }
 
         public event OnImage OnImage
         {
-            add { h = (OnImage)Delegate.Combine(h, value); }
-            remove { h = (OnImage)Delegate.Remove(h, value); }
+            add { observers = (OnImage)Delegate.Combine(observers, value); }
+            remove { observers = (OnImage)Delegate.Remove(observers, value); }
         }
         #endregion
         #region Save methods

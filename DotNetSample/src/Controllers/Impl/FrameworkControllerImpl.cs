@@ -256,7 +256,6 @@ namespace DotNetSample.Controllers.Impl
 		/// <param name="fe">The fired event.</param>
 		public static void OnImageHandler(String source, ImageEventArgs fe)
 		{
-			DorlaVo sdk = FrameworkControllerImpl.sdk;
 			// Discarded images are dropped before logging and extraction, so handlers never see
 			// them.
 			if (discardCaptures)

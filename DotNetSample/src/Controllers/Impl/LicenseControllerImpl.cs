@@ -82,9 +82,9 @@ namespace DotNetSample.Controllers.Impl
         {
             List<String> macAddresses = new List<String>();
             NetworkInterface[] nis = NetworkInterface.GetAllNetworkInterfaces();
-            foreach(NetworkInterface networdInterface in nis)
+            foreach(NetworkInterface networkInterface in nis)
             {
-                PhysicalAddress address = networdInterface.GetPhysicalAddress();
+                PhysicalAddress address = networkInterface.GetPhysicalAddress();
                 String macAddress = address.ToString().ToLowerInvariant();
                 // Skips interfaces that have no address, such as loopback. An empty string would
                 // match every line.

@@ -79,7 +79,7 @@ namespace DotNetSample.Controllers.Impl
                 return -1;
             }
 
-            DotNetSample.Models.Profile profile = profileDAO.Load(profileId);
+            Profile profile = profileDAO.Load(profileId);
             if (profile == null)
                 return -1;
 
@@ -91,10 +91,10 @@ namespace DotNetSample.Controllers.Impl
             // The timing covers only the match, not loading the profile.
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            int i = fwCtrl.Verify(capturedTemplate, referenceTemplate);
+            int score = fwCtrl.Verify(capturedTemplate, referenceTemplate);
             sw.Stop();
             logCtrl.Log("Verification performed in " + sw.ElapsedMilliseconds + " ms.");
-            return i;
+            return score;
         }
 
         public event OnImage OnImage
@@ -139,7 +139,7 @@ namespace DotNetSample.Controllers.Impl
                 fwCtrl.Save(capturedImage, fileName);
                 return true;
             }
-            catch (DorlaVoException e)
+            catch (DorlaVoException)
             {
                 return false;
             }
@@ -157,7 +157,7 @@ namespace DotNetSample.Controllers.Impl
                 fwCtrl.Save(capturedTemplate, fileName);
                 return true;
             }
-            catch (DorlaVoException e)
+            catch (DorlaVoException)
             {
                 return false;
             }
