@@ -168,9 +168,9 @@ namespace PrinoMex
         private void OnStatusHandler(string sender, int e)
         {
             StatusEventType eventType;
-            // Only status code 21 is reported as SensorPlug. Every other code, including ones not
+            // Only GR_PLUG is reported as SensorPlug. Every other code, including ones not
             // listed here, is reported as SensorUnplug.
-            if (e == 21)
+            if (e == Constants.GR_PLUG)
                 eventType = StatusEventType.SensorPlug;
             else
                 eventType = StatusEventType.SensorUnplug;
@@ -187,8 +187,8 @@ namespace PrinoMex
         private void OnFingerHandler(string sender, int e)
         {
             FingerEventType eventType;
-            // Only code 10 is reported as FingerUp. Any other code is reported as FingerDown.
-            if (e == 10) // Removed finger
+            // Only GR_FINGER_UP is reported as FingerUp. Any other code is reported as FingerDown.
+            if (e == Constants.GR_FINGER_UP) // Removed finger
                 eventType = FingerEventType.FingerUp;
             else
                 eventType = FingerEventType.FingerDown;
@@ -623,7 +623,7 @@ namespace PrinoMex
             try
             {
                 referenceTpt = ConvertAndPin(reference);
-                // CheckError passes the native status back. Only the value 1 is treated as a
+                // CheckError passes the native status back. Only GR_MATCH is treated as a
                 // match, and any other non-error value is a mismatch. The score is returned in
                 // both cases.
                 result = DorlaVoException.CheckError(
@@ -637,7 +637,7 @@ namespace PrinoMex
 
             // The match flag and the raw score are kept together, so callers can apply their own
             // threshold to the score.
-            return new VerificationResult(result == 1, score);
+            return new VerificationResult(result == Constants.GR_MATCH, score);
         }
         #endregion
 
