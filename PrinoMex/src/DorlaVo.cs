@@ -67,7 +67,7 @@ namespace PrinoMex
         private static DorlaVo _instance;
 
         /// <summary>
-        /// Returns the singleton isntance of DorlaVo.Net
+        /// Returns the singleton instance of DorlaVo.Net
         /// </summary>
         public static DorlaVo Instance
         {
@@ -521,7 +521,7 @@ namespace PrinoMex
         }
 
         /// <summary>
-        /// Stop a on going capture.
+        /// Stops an ongoing capture.
         /// </summary>
         /// <param name="idSensor">Device identifier</param>
         public void CapStopCapture([In] string idSensor)
@@ -533,7 +533,7 @@ namespace PrinoMex
         /// Start a live capture process of the configured type. 
         /// Must be called after StartCaptureOperation
         /// </summary>
-        /// <param name="idSensor">Device indentifier.</param>
+        /// <param name="idSensor">Device identifier.</param>
         public void CapCapture([In] string idSensor)
         {
             DorlaVoException.CheckError(
@@ -845,7 +845,7 @@ namespace PrinoMex
         }
 
         /// <summary>
-        /// Saves an loaded image on memory (GrImage) to an output file.
+        /// Saves an image loaded in memory (GrImage) to an output file.
         /// </summary>
         /// <param name="image">Image loaded on memory</param>
         /// <param name="filePath">Path to output file</param>

@@ -30,7 +30,7 @@ namespace PrinoMex
     #endregion
 
     /// <summary>
-    /// WrapperClass to TELLAVEL' dll calls
+    /// Wrapper class for TELLAVEL's DLL calls
     /// </summary>
     static class DorlaVoProxy
     {

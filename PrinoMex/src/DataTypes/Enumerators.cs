@@ -47,7 +47,7 @@ namespace PrinoMex.DataTypes
     public struct ExtractionParameters
     {
         /// <summary>
-        /// Flag that indicates whether or not to do minutiae prunning
+        /// Flag that indicates whether or not to do minutiae pruning
         /// </summary>
         [FieldOffset(0), MarshalAs(UnmanagedType.I1)]
         public bool Singularities;
@@ -433,7 +433,7 @@ namespace PrinoMex.DataTypes
     public enum BMPCompressionMode
     {
         /// <summary>
-        /// Not compression is applied
+        /// No compression is applied
         /// </summary>
         None = 0,
         /// <summary>

@@ -32,7 +32,7 @@ namespace DotNetSample.Controllers.Impl
 		private static LogController logCtrl;
 
 		/// <summary>
-		/// Constroes a new FrameworkControllerImpl.
+		/// Constructs a new FrameworkControllerImpl.
 		/// </summary>
 		/// <param name="logCtrl">The LogController.</param>
 		public FrameworkControllerImpl(LogController logCtrl)
@@ -343,7 +343,7 @@ namespace DotNetSample.Controllers.Impl
 		#endregion
 
 		/// <summary>
-		/// Initiailizes FrameworkController static fields.
+		/// Initializes FrameworkController static fields.
 		/// </summary>
 		static FrameworkControllerImpl()
 		{
